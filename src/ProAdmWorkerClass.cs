@@ -819,7 +819,7 @@ namespace TerProAdmModule
                 MessageBox.Show("Kontraktspost ikke funnet");
                 return;
             }
-            ContractPostUtil.ShowInfoForm(projectId, post);
+            ContractPostUtil.ShowInfoForm(projectId, post, null);
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
 
-namespace TerProAdmModule
+namespace TerProAdmModule.Utils
 {
     class ResourceUtil
     {

@@ -1,4 +1,3 @@
-using Microsoft.Identity.Client;
 using Newtonsoft.Json;
 using OpenIdConnect.AuthHelper;
 using TerProAdmModule.ApiModels;

@@ -8,12 +8,10 @@ namespace TerProAdmModule.Presenters
     using TerProAdmModule.Utils;
     using TerProAdmModule.Views;
     using Models;
-    using Ter.GardalorTenders.NetStandardExtensions.Base.Authentication;
     using TerProAdmModule.Resources;
     using System.Windows.Forms;
     using System.Linq;
     using System.Threading.Tasks;
-    using Ter.GardalorTenders.NetStandardExtensions.Connected.Utils;
 
     /// <summary>
     /// Drives the contract posts dialog: loads cached project data, lists projects online or from
