@@ -40,6 +40,8 @@ namespace TerProAdmModule
 
         private ApiModels.MetrixFilesAndCorrelations _cacheMetrixFilesAndCorrelations;
         private DateTime _lastMetrixFilesAndCorrelationsDownload = DateTime.MinValue;
+        private string _cacheMetrixProjectId;
+        private string _cacheMetrixPartition;
         private readonly object _cacheLock = new object();
 
         public ProAdmWorkerClass(string url)
@@ -787,6 +789,8 @@ namespace TerProAdmModule
         {
             try
             {
+                SignalR?.SubscribeToContract(_api.TenantUniqueId, projectId);
+                SignalR?.SubscribeToPost(_api.TenantUniqueId, projectId);
                 Int32 responsecode;
                 var modules = GetModules(projectId, out responsecode);
                 if (modules.Contains(ApplicationModule.Metrix))
@@ -1389,9 +1393,9 @@ namespace TerProAdmModule
 
         private void OnDisconnect(DisconnectEvent e)
         {
-            // A disconnect clears any pending reload request. Cached roles are dropped because
-            // role change events may have been missed while offline.
-            boContractPostsNeedReload = false;
+            // Post, contract and role change events may have been missed while offline, so a
+            // reload is asked for and cached roles are dropped.
+            boContractPostsNeedReload = true;
             _api.ClearCachedRolesAndPermissions();
         }
 
@@ -1508,9 +1512,9 @@ namespace TerProAdmModule
         }
 
         /// <summary>
-        /// Holds a single cache entry for all projects and partitions. A call with a different
-        /// projectId or partition within 15 minutes gets the data of the earlier call. A null
-        /// result is stored too, so every later call retries the download.
+        /// Holds a single cache entry, for the project and partition of the last download; a call
+        /// for another project or partition downloads again. A null result is stored too, so every
+        /// later call retries the download.
         /// </summary>
         private MetrixFilesAndCorrelations GetMetrixFilesAndCorrelationsCached(string projectId, string partition, out Int32 responsecode)
         {
@@ -1520,10 +1524,13 @@ namespace TerProAdmModule
             {
                 // Compared in UTC on both sides. The MinValue set by InvalidateCache always counts
                 // as expired.
-                if (_cacheMetrixFilesAndCorrelations == null || _lastMetrixFilesAndCorrelationsDownload < DateTime.UtcNow.AddMinutes(-15))
+                if (_cacheMetrixFilesAndCorrelations == null || _lastMetrixFilesAndCorrelationsDownload < DateTime.UtcNow.AddMinutes(-15)
+                    || _cacheMetrixProjectId != projectId || _cacheMetrixPartition != partition)
                 {
                     _cacheMetrixFilesAndCorrelations = GetMetrixFilesAndCorrelations(projectId, partition, out responsecode);
                     _lastMetrixFilesAndCorrelationsDownload = DateTime.UtcNow;
+                    _cacheMetrixProjectId = projectId;
+                    _cacheMetrixPartition = partition;
                 }
             }
             // When the cache is valid, responsecode stays OK because no request is made.

@@ -319,10 +319,10 @@ namespace TerProAdmModule
             AddUrlSegment(restRequest, "projectId", projectId, nameof(GetMeasurementsSummaries));
             restRequest.AddQueryParameter("approvalStatus", approvalStatus.ToString());
             // DateTime.MinValue means "no date filter" and the parameter is left out. The "o"
-            // format is round-trip ISO 8601, for example 2020-01-02T03:04:05.0000000Z. It is
-            // escaped because it contains ':' and may contain '+'.
+            // format is round-trip ISO 8601, for example 2020-01-02T03:04:05.0000000Z;
+            // AddQueryParameter escapes its ':' and '+'.
             if (newCommentsDate != DateTime.MinValue) {
-                restRequest.AddQueryParameter("newCommentsDate", Uri.EscapeDataString(newCommentsDate.ToString("o")));
+                restRequest.AddQueryParameter("newCommentsDate", newCommentsDate.ToString("o"));
             }
             return Execute<List<MeasurementsSummary>>(restRequest, out responsecode, null, true, nameof(GetMeasurementsSummaries));
         }

@@ -299,6 +299,8 @@ namespace TerProAdmModule
 				// lists on each try, so entries already made active are not sent twice.
 				ReestablishTagSubscriptions();
 				ReestablishMetrixSubscriptions();
+				ReestablishContractSubscriptions();
+				ReestablishPostSubscriptions();
 				ReeStablishRoleSubscription();
 			}
 			catch
@@ -380,8 +382,8 @@ namespace TerProAdmModule
 					retry => TimeSpan.FromSeconds(retry))
 				.Execute(() =>
 				{
-					List<ProjectInfo> contractSubscriptions = GetContractSubscriptions();
-					foreach (var (tenantUniqueId, projectId) in contractSubscriptions)
+					List<ProjectInfo> postSubscriptions = GetPostSubscriptions();
+					foreach (var (tenantUniqueId, projectId) in postSubscriptions)
 					{
 						SubscribeToPost(tenantUniqueId, projectId);
 					}
@@ -960,8 +962,8 @@ namespace TerProAdmModule
 		{
 			try
 			{
-				// Contract subscriptions keep only a desired list, with no active counterpart, and
-				// EnsureConnected does not replay them.
+				// Contract subscriptions keep only a desired list, with no active counterpart;
+				// EnsureConnected sends them all again.
 				AddContractSubscription(tenantUniqueId, projectId);
 				if (m_connection.State == HubConnectionState.Connected)
 				{

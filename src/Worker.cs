@@ -130,12 +130,11 @@ namespace TerProAdmModule
         }
 
         /// <summary>
-        /// Validity only checks that a timestamp exists; the stored time and CacheAgeInSeconds play
-        /// no part here, so the cache stays valid until it is cleared or replaced.
+        /// Valid while the project's proposals are younger than CacheAgeInSeconds.
         /// </summary>
         public bool IsMeasurementProposalCacheValid(string projectId)
         {
-            return _measurementProposalsCacheAge.ContainsKey(projectId);
+            return _measurementProposalsCacheAge.TryGetValue(projectId, out DateTime cachedAt) && cachedAt > DateTime.Now.AddSeconds(-CacheAgeInSeconds);
         }
 
         private readonly Dictionary<string, ProAdmData> _data;

@@ -164,8 +164,7 @@ namespace TerProAdmModule.Models
       for (int i = 0; i < nodes.Count; i++)
       {
         ContractPostNode node = nodes[i];
-        // Chapter nodes are searched recursively. A process node's own Value is never returned
-        // here, only values found among its children.
+        // Chapter nodes are searched recursively; a process node is searched from itself down.
         if (node.PostNumberPartType != PostNumberPartType.Process)
         {
           var cp = FindContractPost(node.Nodes, process);
@@ -174,7 +173,7 @@ namespace TerProAdmModule.Models
         }
         else
         {
-          var cp = GetProcessContractPost(process, node.Nodes);
+          var cp = GetProcessContractPost(process, new List<ContractPostNode> { node });
           if (cp != null)
             return cp;
         }
@@ -267,12 +266,12 @@ namespace TerProAdmModule.Models
       if (contractPostNodes.Count > 0)
       {
         // Walks the copied path by always taking the first child. Each node on the path is visited
-        // once, and nodes with a null Value may be added when withDescriptionOnly is false.
+        // once; nodes that carry no post are left out.
         for (var lnode = contractPostNodes[0];
           lnode != null;
           lnode = lnode.Nodes != null && lnode.Nodes.Count > 0 ? lnode.Nodes[0] : null)
         {
-          if (!withDescriptionOnly || (lnode.Value != null && !string.IsNullOrEmpty(lnode.Value.Description)))
+          if (lnode.Value != null && (!withDescriptionOnly || !string.IsNullOrEmpty(lnode.Value.Description)))
           {
             contractPostList.Add(lnode.Value);
           }

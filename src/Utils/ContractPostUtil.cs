@@ -107,10 +107,8 @@ namespace TerProAdmModule.Utils
 
                 if (!String.IsNullOrEmpty(TerSettings.VmpBaseUrl))
                 {
-                    // Only {projectid} and {postid} are replaced, so {contractid} stays in the
-                    // URL.
                     frm.InfoUrl = (TerSettings.VmpBaseUrl + @"#/projects/{projectid}/contracts/{contractid}/post/{postid}")
-                        .Replace("{projectid}", projectId).Replace("{postid}", cp.Id);
+                        .Replace("{projectid}", projectId).Replace("{contractid}", cp.ContractId).Replace("{postid}", cp.Id);
                 }
                 
                 frm.Show(ownerWindow);

@@ -529,7 +529,9 @@ class NotificationsHub : Hub
 
     public override Task OnConnectedAsync()
     {
-        if (!SignInService.TryReadToken(Context.GetHttpContext()?.Request.Query["access_token"], out string userName, out _))
+        var request = Context.GetHttpContext()?.Request;
+        string token = request?.Headers.Authorization.ToString() is string header && header.StartsWith("Bearer ") ? header.Substring(7) : request?.Query["access_token"];
+        if (!SignInService.TryReadToken(token, out string userName, out _))
         {
             Context.Abort();
             return Task.CompletedTask;

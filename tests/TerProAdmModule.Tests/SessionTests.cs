@@ -1,0 +1,64 @@
+using System.Linq;
+using Microsoft.AspNetCore.SignalR.Client;
+using TerProAdmModule.ApiModels;
+using Xunit;
+
+namespace TerProAdmModule.Tests
+{
+    public class SessionTests
+    {
+        private static ProAdmWorkerClass NewSession()
+        {
+            TestService.SignIn();
+            var worker = new ProAdmWorkerClass(TestService.Url);
+            worker.Login(TestService.User, TestService.Tenant, out _);
+            worker.SetTenantUniqueId(TestService.Tenant);
+            return worker;
+        }
+
+        [Fact]
+        public void SetTenantUniqueIdConnectsAndSubscribesToRoleChanges()
+        {
+            var worker = NewSession();
+
+            Assert.Equal(HubConnectionState.Connected, worker.SignalR.ConnectionState);
+            Assert.True(worker.SignalR.HasActiveRoleSubscription());
+
+            var roles = worker.GetUserRoles("p1", out _);
+            TestService.Post("t1/projects/p1/users/u1/roles", "[\"Surveyor\"]");
+            Assert.True(TestService.WaitFor(() => roles.Contains(UserRole.Surveyor)));
+            Assert.Contains(UserPermission.CreateMeasurements, worker.GetUserPermissions("p1", out _));
+            worker.CloseSignalRConnection();
+        }
+
+        [Fact]
+        public void APostChangeAsksForAReload()
+        {
+            var worker = NewSession();
+            worker.SetProject("p3");
+            Assert.False(worker.ContractPostNeedReload);
+
+            TestService.Post("t1/projects/p3/contracts/c9/posts", "{\"postNumber\":\"9\",\"title\":\"Late post\",\"postNumberParts\":[]}");
+
+            Assert.True(TestService.WaitFor(() => worker.ContractPostNeedReload));
+            worker.CloseSignalRConnection();
+        }
+
+        [Fact]
+        public void ADisconnectAsksForAReloadAndSubscriptionsComeBackAfterTheReconnect()
+        {
+            var worker = NewSession();
+            worker.SetProject("p3");
+            int postEvents = 0;
+            worker.SignalR.OnPostsAdded += e => postEvents++;
+
+            TestService.Post("notifications/abort", "");
+
+            Assert.True(TestService.WaitFor(() => worker.ContractPostNeedReload));
+            Assert.True(TestService.WaitFor(() => worker.SignalR.ConnectionState == HubConnectionState.Connected && worker.SignalR.HasActiveRoleSubscription(), 20));
+            TestService.Post("t1/projects/p3/contracts/c9/posts", "{\"postNumber\":\"10\",\"title\":\"Later post\",\"postNumberParts\":[]}");
+            Assert.True(TestService.WaitFor(() => postEvents == 1));
+            worker.CloseSignalRConnection();
+        }
+    }
+}
