@@ -144,7 +144,8 @@ api.MapPost("/projects/{projectId}/contracts/{contractId}/posts/{postId}/measure
         body["contractId"] = contractId;
         body["status"] = "Proposed";
         body["creator"] = Me(http).S("userPrincipalName");
-        body["dateCreated"] = body["dateModified"] = DateTime.UtcNow;
+        body["dateCreated"] = DateTime.UtcNow;
+        body["dateModified"] = DateTime.UtcNow;
         body["comments"] = new JsonArray();
         body["attachments"] = new JsonArray();
         store.Project(tenantId, projectId).Arr("measurements").Add(body);
@@ -320,8 +321,8 @@ api.MapPost("/documents/projects/{projectId}", async (HttpContext http, string t
 {
     var content = new MemoryStream();
     await http.Request.Body.CopyToAsync(content);
-    string name = System.Net.Http.Headers.ContentDispositionHeaderValue.TryParse(http.Request.Headers.ContentDisposition.ToString(), out var disposition)
-        ? disposition.FileName?.Trim('"') : null;
+    var disposition = System.Text.RegularExpressions.Regex.Match(http.Request.Headers.ContentDisposition.ToString(), "filename=\"?([^\";]+)");
+    string name = disposition.Success ? disposition.Groups[1].Value : null;
     string fileId = Guid.NewGuid().ToString("N");
     store.Files[fileId] = content.ToArray();
     return Json(new JsonObject { ["uri"] = $"documentid:/{fileId}/{Uri.EscapeDataString(name ?? fileId)}" });
