@@ -78,13 +78,13 @@ namespace TerProAdmModule.Tests
         /// <summary>
         /// A write by another client of the service (such as its web pages), as the test user.
         /// </summary>
-        public static void Post(string path, string json)
+        public static void Post(string path, string json, string method = "POST")
         {
             using (var client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 client.Headers[HttpRequestHeader.Authorization] = "Bearer " + OpenIdConnect.AuthHelper.SignInService.SignIn(User, "prov-1").AccessToken;
-                client.UploadString(Url + path, json);
+                client.UploadString(Url + path, method, json);
             }
         }
 
