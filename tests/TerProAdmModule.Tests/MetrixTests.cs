@@ -30,10 +30,8 @@ namespace TerProAdmModule.Tests
         [Fact]
         public void TheCacheAnswersOnlyForItsOwnProject()
         {
-            ProAdmIntegration.SetMetrixFileInfo("p1", "mf-p1", FileInfo(MetrixFileType.Actual), out int code);
-
-            Assert.NotNull(ProAdmIntegration.GetMetrixFileInfo("p1", "part", "mf-p1", out code));
-            Assert.Null(ProAdmIntegration.GetMetrixFileInfo("p3", "part", "mf-p1", out code));
+            Assert.NotNull(ProAdmIntegration.GetMetrixFileInfo("p1", "part", "mf-data", out int code));
+            Assert.Null(ProAdmIntegration.GetMetrixFileInfo("p3", "part", "mf-data", out code));
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
-        public void PostsAndPathsAreFoundInTheTree()
+        public void PostsAreFoundAtEveryProcessLevel()
         {
             List<ContractPostNode> nodes = new ContractPostList(Posts, null, null, null).Nodes;
             ContractPost deep = Posts[1];
@@ -78,8 +78,16 @@ namespace TerProAdmModule.Tests
             Assert.Same(Posts[0], nodes.FindContractPost("2"));
             Assert.Same(deep, nodes.FindContractPost("241"));
             Assert.Same(deep, nodes.FindContractPost(deep.PostNumberParts.ToArray()));
-            Assert.Equal(new[] { "2", "241" }, nodes.GetContractPostList(deep.PostNumberParts).Select(p => p.Id));
-            Assert.Equal(new[] { "2" }, nodes.GetContractPostList(deep.PostNumberParts, true).Select(p => p.Id));
+        }
+
+        [Fact]
+        public void APathListsOnlyThePostsOnIt()
+        {
+            List<ContractPostNode> nodes = new ContractPostList(Posts, null, null, null).Nodes;
+            List<PostNumberPart> parts = Posts[1].PostNumberParts;
+
+            Assert.Equal(new[] { "2", "241" }, nodes.GetContractPostList(parts).Select(p => p.Id));
+            Assert.Equal(new[] { "2" }, nodes.GetContractPostList(parts, true).Select(p => p.Id));
         }
 
         [Fact]

@@ -45,16 +45,28 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
-        public void ADisconnectAsksForAReloadAndSubscriptionsComeBackAfterTheReconnect()
+        public void ADisconnectAsksForAReload()
         {
             var worker = NewSession();
-            worker.SetProject("p3");
-            int postEvents = 0;
-            worker.SignalR.OnPostsAdded += e => postEvents++;
 
             TestService.Post("notifications/abort", "");
 
             Assert.True(TestService.WaitFor(() => worker.ContractPostNeedReload));
+            worker.CloseSignalRConnection();
+        }
+
+        [Fact]
+        public void PostSubscriptionsComeBackAfterAReconnect()
+        {
+            var worker = NewSession();
+            worker.SetProject("p3");
+            int postEvents = 0, disconnects = 0;
+            worker.SignalR.OnPostsAdded += e => postEvents++;
+            worker.SignalR.OnDisconnect += e => disconnects++;
+
+            TestService.Post("notifications/abort", "");
+
+            Assert.True(TestService.WaitFor(() => disconnects == 1));
             Assert.True(TestService.WaitFor(() => worker.SignalR.ConnectionState == HubConnectionState.Connected && worker.SignalR.HasActiveRoleSubscription(), 20));
             TestService.Post("t1/projects/p3/contracts/c9/posts", "{\"postNumber\":\"10\",\"title\":\"Later post\",\"postNumberParts\":[]}");
             Assert.True(TestService.WaitFor(() => postEvents == 1));

@@ -111,7 +111,10 @@ namespace TerProAdmModule.Tests
                 TestService.WaitFor(() => (form = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => match(f) && f.Visible)) != null, 20);
                 if (form == null)
                     return null;
-                string text = (string)form.Invoke(new Func<string>(() => { string t = form.Text + "\n" + string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text)); act(form); return t; }));
+                string text = (string)form.Invoke(new Func<string>(() => { string t = form.Text + "\n" + string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text));
+                    try { act(form); } catch { form.Close(); throw; }
+                    return t;
+                }));
                 return text;
             });
         }
