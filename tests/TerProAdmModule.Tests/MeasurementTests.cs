@@ -81,5 +81,17 @@ namespace TerProAdmModule.Tests
             ProAdmIntegration.GetMeasurementProposalDetails("p1", created.Id, out hasComments, out _, out status, out code);
             Assert.Equal(ApprovalStatus.QualityAssured, status);
         }
+
+        [Fact]
+        public void ProposalPagesAreNotOpenedWithoutAWebAddress()
+        {
+            // Opening the browser itself (Process.Start of the page address) fails under this
+            // machine's Mono; see README.md.
+            string vmp = Utils.TerSettings.VmpBaseUrl;
+            Utils.TerSettings.VmpBaseUrl = "";
+            ProAdmIntegration.ShowMeasurementProposals("p1", "c1", "k1-1", true, out int code);
+            Utils.TerSettings.VmpBaseUrl = vmp;
+            Assert.Equal(200, code);
+        }
     }
 }
