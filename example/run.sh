@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-in server with its example data and the example host against it.
 #   bash example/run.sh [user tenant] [project id]     (default: anna@example.com tenant-1)
+#   bash example/run.sh <project id>                   (sign in through the module's dialogs)
 set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${PORT:-5080}

@@ -33,6 +33,8 @@ namespace TerProAdmModule.Views
             tenantsListBox.Items.Clear();
             foreach (Tenant tenant in tenants)
                 tenantsListBox.Items.Add(tenant);
+            if (tenantsListBox.Items.Count > 0)
+                tenantsListBox.SelectedIndex = 0;
         }
 
         private void tenantsListBox_SelectedIndexChanged(object sender, EventArgs e)
