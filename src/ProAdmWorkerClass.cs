@@ -368,6 +368,8 @@ namespace TerProAdmModule
             // the same as with ||.
             if (String.IsNullOrEmpty(localData.Project.Name) | forceReRead)
             {
+                // Lowered before the read, so a change that arrives during or after it asks again.
+                boContractPostsNeedReload = false;
                 try
                 {
                     ApiModels.Project project;

@@ -5,7 +5,8 @@ namespace TerProAdmModule.Controls
   /// <summary>
   /// Tree whose state images are tri-state check boxes: state 0 off, 1 on, 2 mixed, in the order of
   /// the StateImageList. A click on a node's state image toggles the node and its children; a parent
-  /// shows mixed when its children differ. node.Checked is on for states 1 and 2.
+  /// without a Tag shows mixed when its children differ, while a parent that carries its own item in
+  /// Tag keeps its own state. node.Checked is on for states 1 and 2.
   /// </summary>
   public class TriStateCBTreeView : BaseTreeView
   {
@@ -33,7 +34,8 @@ namespace TerProAdmModule.Controls
       {
         SetStateRecursive(e.Node, e.Node.StateImageIndex == StateOn ? StateOff : StateOn);
         for (TreeNode parent = e.Node.Parent; parent != null; parent = parent.Parent)
-          SetState(parent, GetChildrenState(parent));
+          if (parent.Tag == null)
+            SetState(parent, GetChildrenState(parent));
         Invalidate();
       }
       base.OnNodeMouseClick(e);

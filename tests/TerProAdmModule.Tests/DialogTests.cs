@@ -57,27 +57,34 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
-        public void ATriStateClickSetsChildrenAndMixesTheParent()
+        public void ATriStateClickSetsChildrenMixesAChapterAndKeepsAPostAbove()
         {
             var tree = new TriStateCBTreeView { StateImageList = new ImageList(), ImageList = new ImageList(), Dock = DockStyle.Fill };
             for (int i = 0; i < 3; i++)
                 tree.StateImageList.Images.Add(new Bitmap(16, 16));
             var form = new Form();
             form.Controls.Add(tree);
-            TreeNode parent = tree.Nodes.Add("parent");
-            TreeNode first = parent.Nodes.Add("first"), second = parent.Nodes.Add("second");
-            foreach (TreeNode node in new[] { parent, first, second })
+            TreeNode chapter = tree.Nodes.Add("chapter");
+            TreeNode first = chapter.Nodes.Add("first"), second = chapter.Nodes.Add("second");
+            TreeNode below = first.Nodes.Add("below");
+            first.Tag = new ContractPost();
+            below.Tag = new ContractPost();
+            foreach (TreeNode node in new[] { chapter, first, second, below })
                 tree.SetState(node, TriStateCBTreeView.StateOn);
             form.Show();
             tree.ExpandAll();
 
-            ClickStateImage(tree, parent);
-            Assert.Equal(new[] { 0, 0, 0 }, new[] { parent, first, second }.Select(n => n.StateImageIndex));
-            Assert.False(first.Checked || second.Checked || parent.Checked);
+            ClickStateImage(tree, chapter);
+            Assert.Equal(new[] { 0, 0, 0, 0 }, new[] { chapter, first, second, below }.Select(n => n.StateImageIndex));
+            Assert.False(first.Checked || second.Checked || chapter.Checked || below.Checked);
 
             ClickStateImage(tree, first);
-            Assert.Equal(TriStateCBTreeView.StateMixed, parent.StateImageIndex);
-            Assert.True(parent.Checked && first.Checked && !second.Checked);
+            Assert.Equal(TriStateCBTreeView.StateMixed, chapter.StateImageIndex);
+            Assert.True(chapter.Checked && first.Checked && below.Checked && !second.Checked);
+
+            ClickStateImage(tree, below);
+            Assert.Equal(new[] { 2, 1, 0 }, new[] { chapter, first, below }.Select(n => n.StateImageIndex));
+            Assert.True(first.Checked && !below.Checked);
             form.Close();
         }
 

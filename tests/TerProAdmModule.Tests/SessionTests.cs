@@ -32,14 +32,20 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
-        public void APostChangeAsksForAReload()
+        public void APostChangeAsksForAReloadUntilThePostsAreReadAgain()
         {
             var worker = NewSession();
             worker.SetProject("p3");
             Assert.False(worker.ContractPostNeedReload);
 
             TestService.Post("t1/projects/p3/contracts/c9/posts", "{\"postNumber\":\"9\",\"title\":\"Late post\",\"postNumberParts\":[]}");
+            Assert.True(TestService.WaitFor(() => worker.ContractPostNeedReload));
 
+            Ui.OnWindow(f => f.GetType().Name.Contains("MessageBox"), f => f.Close());
+            worker.GetAllPosts(true, "p3");
+            Assert.False(worker.ContractPostNeedReload);
+
+            TestService.Post("t1/projects/p3/contracts/c9/posts", "{\"postNumber\":\"11\",\"title\":\"Later still\",\"postNumberParts\":[]}");
             Assert.True(TestService.WaitFor(() => worker.ContractPostNeedReload));
             worker.CloseSignalRConnection();
         }
