@@ -101,7 +101,9 @@ namespace TerProAdmModule.Controls
       if (ImageList != null)
       {
         Rectangle rect = GetTreeItemIconRect(e.Node);
-        ImageList.Draw(e.Graphics, rect.X, rect.Y, rect.Width, rect.Height, e.Node.ImageIndex);
+        // As with state images, a negative index means no image.
+        if (e.Node.ImageIndex >= 0)
+          ImageList.Draw(e.Graphics, rect.X, rect.Y, rect.Width, rect.Height, e.Node.ImageIndex);
       }
       // If a node has childNodes
       if (e.Node.Nodes.Count > 0)

@@ -38,7 +38,8 @@ namespace TerProAdmModule.Controls
 
       var value = Contracts.ElementAt(e.Index).Value;
       // Draws the dictionary value for this index, not the item text.
-      e.Graphics.DrawString(value, Font, new SolidBrush(ForeColor), e.Bounds);
+      using (var brush = new SolidBrush(ForeColor))
+        e.Graphics.DrawString(value, Font, brush, e.Bounds);
     }
   }
 }

@@ -88,9 +88,8 @@ namespace TerProAdmModule.Models
       PostNumberPlan postNumberPlan = contract?.PostNumberPlan;
 
       //Fjern alle poster som har annen kontrakt
-      IEnumerable<ContractPost> posts = searchCriteria != null
-        ? _posts.Where(p => ValidPost(p, searchCriteria))
-        : _posts.Where(p => (p.ContractId == contractId || string.IsNullOrEmpty(contractId)) && (p.ContractType == type || string.IsNullOrEmpty(type)));
+      IEnumerable<ContractPost> posts = _posts.Where(p => ValidPost(p, searchCriteria)
+        && (p.ContractId == contractId || string.IsNullOrEmpty(contractId)) && (p.ContractType == type || string.IsNullOrEmpty(type)));
 
       foreach (ContractPost cp in posts)
       {

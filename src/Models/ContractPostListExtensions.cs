@@ -17,9 +17,9 @@ namespace TerProAdmModule.Models
     /// </summary>
     private static ContractPostNode GetProcessContractPostNode(string process, ref List<ContractPostNode> nodes)
     {
-      // Returns a copy of the first node whose process prefixes the search code, with only the
-      // matching branch copied under it. ref moves the caller's level to the children of the
-      // matched node.
+      // Returns a copy of the first node whose process prefixes the search code and whose branch
+      // holds it, with only the matching branch copied under it. ref moves the caller's level to
+      // the children of the matched node.
       foreach (ContractPostNode node in nodes)
       {
         if (node.Process != null && process.StartsWith(node.Process))
@@ -42,6 +42,11 @@ namespace TerProAdmModule.Models
           if (deeper != null)
           {
             output.Nodes.Add(deeper);
+          }
+          //An ancestor whose branch lacks the process is no match: look on next node
+          else if (process != node.Process)
+          {
+            continue;
           }
           return output;
         }
@@ -68,9 +73,8 @@ namespace TerProAdmModule.Models
             return node.Value;
           }
           //If not: This is one of this processes parents - search for a child
-          nodes = node.Nodes;
           //Traverse this tree
-          ContractPost deeper = GetProcessContractPost(process, nodes);
+          ContractPost deeper = GetProcessContractPost(process, node.Nodes);
           if (deeper != null)
           {
             return deeper;
@@ -113,8 +117,8 @@ namespace TerProAdmModule.Models
     {
       foreach (ContractPostNode node in nodes)
       {
-        // Unlike GetProcessContractPost, this search commits to the first prefix match and never
-        // goes back to its siblings.
+        // Like GetProcessContractPost, a prefix match whose branch lacks the process gives way to
+        // its siblings.
         if (node.Process != null && process.StartsWith(node.Process))
         {
           //If we want this very node, we have found it
@@ -123,7 +127,9 @@ namespace TerProAdmModule.Models
             return node;
           }
           //If not: Go on searching in the tree functional model. 
-          return FindProcessContractPostNode(process, node.Nodes);
+          ContractPostNode found = FindProcessContractPostNode(process, node.Nodes);
+          if (found != null)
+            return found;
         }
       }
       return null;
@@ -235,7 +241,9 @@ namespace TerProAdmModule.Models
             return new List<ContractPostNode>();
           }
           tmpResultNodes.Add(node);
-          //New level for searching, tmpResultNodes
+          //New level for searching, tmpResultNodes: below the deepest process of the copied path
+          while (node.Nodes.Count > 0)
+            node = node.Nodes[0];
           tmpResultNodes = node.Nodes;
         }
         else

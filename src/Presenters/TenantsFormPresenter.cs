@@ -54,9 +54,9 @@ namespace TerProAdmModule.Presenters
                 }
                 return res;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                TerLogger.Logger.Error("Tenant dialog failed: " + ex.Message, ex);
             }
             return DialogResult.None;
         }

@@ -27,9 +27,9 @@ namespace TerProAdmModule.Presenters
                 GivenUsername = _view.GivenUsername;
                 return res;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                TerLogger.Logger.Error("User name dialog failed: " + ex.Message, ex);
             }
             // Returns None if showing the dialog threw before a result was set.
             return res;

@@ -44,6 +44,7 @@ namespace TerProAdmModule.Utils
             string caption = "";
             
             string[] lines = rtb.Text.Split(new[] {'\r', '\n'}, StringSplitOptions.RemoveEmptyEntries);
+            rtb.Dispose();
             foreach (string line in lines)
             {
                 if (line.Trim().Length > 0)
@@ -58,7 +59,8 @@ namespace TerProAdmModule.Utils
         
         /// <summary>
         /// Does nothing without a post or project id. With formPerPost false, any open viewer of
-        /// the right type is reused; with true, only one whose caption matches this post.
+        /// the right type is reused for this post; with true, only one whose caption matches this
+        /// post.
         /// </summary>
         public static void ShowInfoForm(string projectId, ContractPost cp, IWin32Window ownerWindow, bool formPerPost = false)
         {
@@ -97,12 +99,14 @@ namespace TerProAdmModule.Utils
             }
             string formTitle = cp.PostNumber + " " + cp.Title;
             RichTextViewer frm = Application.OpenForms.OfType<RichTextViewer>().FirstOrDefault(f => !formPerPost || f.Text == formTitle);                    
-            if (frm != null)
+            if (frm != null && frm.Text == formTitle)
             {
                 frm.BringToFront();
             }
             else
             {
+                // A reused viewer that shows another post gives way to one for this post.
+                frm?.Close();
                 frm = new RichTextViewer(formTitle, cp.Description);
 
                 if (!String.IsNullOrEmpty(TerSettings.VmpBaseUrl))

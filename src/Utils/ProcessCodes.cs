@@ -26,8 +26,8 @@ namespace TerProAdmModule.Utils
                     InitProcessCodeCache(standard);
                 }
 
-                // Returns 0 when the resource was missing or empty, because the empty dictionary
-                // is stored before loading.
+                // Returns 0 when the resource was missing or empty, because an empty dictionary
+                // is stored then.
                 return _codesCache[standard].Count;
             }
             catch (Exception ex)
@@ -65,9 +65,9 @@ namespace TerProAdmModule.Utils
         {
             if (!_codesCache.ContainsKey(standard))
             {
-                // The empty dictionary is stored before reading, so a missing or failed resource
-                // is never retried for this standard.
-                _codesCache[standard] = new ConcurrentDictionary<string, string>();
+                // The table is stored once it is filled, so no other thread sees it half loaded. A
+                // missing or empty resource stores an empty table, which is never retried.
+                var codes = new ConcurrentDictionary<string, string>();
 
                 string normworkProcessTitles;
                 switch (standard)
@@ -89,6 +89,7 @@ namespace TerProAdmModule.Utils
 
                 if (string.IsNullOrEmpty(normworkProcessTitles))
                 {
+                    _codesCache[standard] = codes;
                     return;
                 }
                 
@@ -107,12 +108,13 @@ namespace TerProAdmModule.Utils
                         string title = row[1];
 
                         // When a code appears twice, the first title wins.
-                        if (!_codesCache[standard].ContainsKey(code))
+                        if (!codes.ContainsKey(code))
                         {
-                            _codesCache[standard][code] = title;
+                            codes[code] = title;
                         }
                     }
                 }
+                _codesCache[standard] = codes;
             }
         }
     }

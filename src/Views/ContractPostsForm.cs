@@ -289,13 +289,19 @@ namespace TerProAdmModule.Views
         }
 
         /// <summary>
-        /// Runs on a pool task, so the 500 ms wait does not block the dialog. The group box text is
-        /// set back on the UI thread by SetPostsGroupBoxText.
+        /// Runs on a pool task, so the 500 ms wait does not block the dialog. The trees are then
+        /// counted on the UI thread, which also fills them.
         /// </summary>
         private void UpdatePostCountLabel(string single, string multiple)
         {
             // when updating the comboBox, the nodes are added before the visibility of the last node is changed
-            Thread.Sleep(500);
+            if (Thread.CurrentThread.IsThreadPoolThread)
+                Thread.Sleep(500);
+            if (InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(() => UpdatePostCountLabel(single, multiple)));
+                return;
+            }
 
             if ((postsTreeBudget.Nodes.Count == 0 && postsTreeAdditions.Nodes.Count == 0) || Posts == null)
             {

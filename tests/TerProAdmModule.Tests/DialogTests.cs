@@ -89,6 +89,19 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
+        public void ANodeWithoutAnImageIsDrawnWithoutOne()
+        {
+            var tree = new BaseTreeView { ImageList = new ImageList() };
+            tree.ImageList.Images.Add(new Bitmap(16, 16));
+            TreeNode node = tree.Nodes.Add("no image");
+
+            using (var bitmap = new Bitmap(200, 20))
+            using (var graphics = Graphics.FromImage(bitmap))
+                typeof(TreeView).GetMethod("OnDrawNode", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(tree, new object[] { new DrawTreeNodeEventArgs(graphics, node, new Rectangle(40, 0, 160, 20), TreeNodeStates.Default) });
+        }
+
+        [Fact]
         public void TheUserNameDialogGivesTheNameOnOk()
         {
             var presenter = new UserPasswordFormPresenter(new UserPasswordForm(), "anna@example.com");
@@ -139,7 +152,9 @@ namespace TerProAdmModule.Tests
         public void PostInfoWithoutCachedPostsShowsTheDescriptionAndItsWebAddress()
         {
             var post = new ContractPost { Id = "x-1", ContractId = "c-9", PostNumber = "X_1", Title = "Loose post", Description = "Only text." };
+            var other = new ContractPost { Id = "x-2", ContractId = "c-9", PostNumber = "X_2", Title = "Other post", Description = "Other text." };
 
+            ContractPostUtil.ShowInfoForm("project-without-posts", other, null);
             ContractPostUtil.ShowInfoForm("project-without-posts", post, null);
 
             var viewer = Application.OpenForms.OfType<RichTextViewer>().Single();

@@ -70,6 +70,22 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
+        public void ASearchKeepsEachContractsPostsUnderItsOwnContract()
+        {
+            var contracts = new List<Contract> { Budget, new Contract { Id = "c2", Type = "Addition", Prefix = "T", Number = "2", Name = "Extra works" } };
+            var criteria = new List<PostNumberPart> { new PostNumberPart { Type = PostNumberPartType.DisciplineChapter, Code = "A" }, new PostNumberPart { Type = PostNumberPartType.Process, Code = "26" } };
+
+            List<ContractPostNode> nodes = new ContractPostList(Posts, null, null, contracts, criteria).Nodes;
+
+            Assert.Equal(new[] { "K1", "T2" }, nodes.Select(n => n.PostNumberPartCode));
+            ContractPostNode budgetTwo = nodes[0].Nodes.Single().Nodes.Single(), extraTwo = nodes[1].Nodes.Single().Nodes.Single();
+            Assert.Equal("2", budgetTwo.Value.Id);
+            Assert.Empty(budgetTwo.Nodes);
+            Assert.Null(extraTwo.Value);
+            Assert.Equal("t1", extraTwo.Nodes.Single().Value.Id);
+        }
+
+        [Fact]
         public void PostsAreFoundAtEveryProcessLevel()
         {
             List<ContractPostNode> nodes = new ContractPostList(Posts, null, null, null).Nodes;
@@ -78,6 +94,13 @@ namespace TerProAdmModule.Tests
             Assert.Same(Posts[0], nodes.FindContractPost("2"));
             Assert.Same(deep, nodes.FindContractPost("241"));
             Assert.Same(deep, nodes.FindContractPost(deep.PostNumberParts.ToArray()));
+
+            // "26" lands beside post "2", under the "2" made for "25": the search passes the "2" post.
+            var mixed = new List<ContractPost> { Post("25", "c1", "Budget", "Five", "25"), Post("2", "c1", "Budget", "Two", "2"), Post("26", "c1", "Budget", "Six", "26") };
+            nodes = new ContractPostList(mixed, null, null, null).Nodes;
+            Assert.Same(mixed[2], nodes.FindContractPost("26"));
+            Assert.Same(mixed[2], nodes.FindContractPost(mixed[2].PostNumberParts.ToArray()));
+            Assert.Equal(new[] { "26" }, nodes.GetContractPostList(mixed[2].PostNumberParts).Select(p => p.Id));
         }
 
         [Fact]
@@ -88,6 +111,15 @@ namespace TerProAdmModule.Tests
 
             Assert.Equal(new[] { "2", "241" }, nodes.GetContractPostList(parts).Select(p => p.Id));
             Assert.Equal(new[] { "2" }, nodes.GetContractPostList(parts, true).Select(p => p.Id));
+
+            var absent = new List<PostNumberPart> { parts[0], new PostNumberPart { Type = PostNumberPartType.Process, Code = "2419" } };
+            Assert.Empty(nodes.GetContractPostList(absent));
+
+            // A part after a process is looked for, and listed, below the deepest process.
+            nodes[0].Nodes[0].Nodes.Single(n => n.Process == "24").Nodes.Single().Nodes.Add(
+                new ContractPostNode { PostNumberPartType = PostNumberPartType.DisciplineChapter, PostNumberPartCode = "B", Value = Posts[3] });
+            var below = new List<PostNumberPart>(parts) { new PostNumberPart { Type = PostNumberPartType.DisciplineChapter, Code = "B" } };
+            Assert.Equal(new[] { "2", "241", "rigg" }, nodes.GetContractPostList(below).Select(p => p.Id));
         }
 
         [Fact]
