@@ -321,12 +321,12 @@ namespace TerProAdmModule
             foreach (ApiModels.Contract contract in contracts)
             {
                 // For an addendum, the prefix that matters belongs to its related base contract,
-                // so the base is checked instead. If the base is missing from the list or is the
-                // default contract, the addendum is skipped.
+                // so the base is checked instead. If the addendum names no base, or the base is
+                // missing from the list or is the default contract, the addendum is skipped.
                 if (contract.Type == "Addition")
                 {
                     //  If the contract is a addendum: Find the related contract
-                    ApiModels.Contract relatedContract = FindContract(contracts, contract.RelatedContract.Id);
+                    ApiModels.Contract relatedContract = FindContract(contracts, contract.RelatedContract?.Id);
                     if (relatedContract != null && !relatedContract.isDefault)
                     {
                         // - If it does not have a prefix, add it to list of angry naughty contracts
@@ -745,7 +745,7 @@ namespace TerProAdmModule
         }
 
         /// <summary>
-        /// Any exception from the dialog is swallowed and reported as false, the same result as a
+        /// Any exception from the dialog is logged and reported as false, the same result as a
         /// cancelled dialog.
         /// </summary>
         public bool ShowManageContractPostsDialog(string projectId, string contractId)
@@ -756,8 +756,9 @@ namespace TerProAdmModule
                 ContractPostsFormPresenter presenter = new ContractPostsFormPresenter(new ContractPostsForm(), _api, SignalR, OnHelpEvent, projectId, contractId);
                 return (presenter.StartUi() == DialogResult.OK);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error("Manage contract posts dialog failed: " + ex.Message, ex);
             }
             return false;
         }
@@ -1422,9 +1423,11 @@ namespace TerProAdmModule
         
         public void AddUserRole(string projectID, UserRole userRole, out Int32 responsecode)
         {
-            // A null UserDetails, for example while the breaker is tripped, throws on the next
-            // line. responsecode from the first call is overwritten.
+            // Without UserDetails, for example while the breaker is tripped, no role is added and
+            // responsecode tells why. Else responsecode from the first call is overwritten.
             UserDetails userDetails = GetUserDetails(out responsecode);
+            if (userDetails == null)
+                return;
             _api.AddUserRole(projectID, userDetails.userUniqueId, userRole, out responsecode);
         }
 
@@ -1521,6 +1524,7 @@ namespace TerProAdmModule
         private MetrixFilesAndCorrelations GetMetrixFilesAndCorrelationsCached(string projectId, string partition, out Int32 responsecode)
         {
             responsecode = (Int32) System.Net.HttpStatusCode.OK;
+            MetrixFilesAndCorrelations result;
 
             lock (_cacheLock)
             {
@@ -1534,9 +1538,11 @@ namespace TerProAdmModule
                     _cacheMetrixProjectId = projectId;
                     _cacheMetrixPartition = partition;
                 }
+                // Read under the lock, which an invalidation may take right after.
+                result = _cacheMetrixFilesAndCorrelations;
             }
             // When the cache is valid, responsecode stays OK because no request is made.
-            return _cacheMetrixFilesAndCorrelations;
+            return result;
         }
 
         public List<MetrixCorrelation> GetMetrixCorrelations(string projectId, string partition, out Int32 responsecode)

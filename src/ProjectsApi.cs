@@ -153,6 +153,9 @@ namespace TerProAdmModule
             // The service returns a name-to-enabled map. The list is sized for every entry, though
             // only some are kept.
             ModuleStates moduleStates = Execute<ModuleStates>(restRequest, out responsecode, null, true, nameof(GetModules));
+            // An answer without a body gives no modules.
+            if (moduleStates == null)
+                return new List<ApplicationModule>();
             List<ApplicationModule> result = new List<ApplicationModule>(moduleStates.moduleStates.Count);
             foreach (KeyValuePair<string, bool> keyValuePair in moduleStates.moduleStates)
             {
@@ -381,8 +384,12 @@ namespace TerProAdmModule
                 }
 
                 permissions = new List<UserPermission>();
+                List<string> permissionNames = Execute<List<string>>(restRequest, out responsecode, null, true, nameof(GetUserPermissions));
+                // An answer without a body gives an empty list, which is not cached.
+                if (permissionNames == null)
+                    return permissions;
                 // Names that don't match a UserPermission member, ignoring case, are dropped.
-                foreach (string permission in Execute<List<string>>(restRequest, out responsecode, null, true, nameof(GetUserPermissions))) {
+                foreach (string permission in permissionNames) {
                     if (Enum.TryParse(permission, true, out UserPermission parsedPermission)) {
                         permissions.Add(parsedPermission);
                     }
@@ -440,7 +447,11 @@ namespace TerProAdmModule
                 }
 
                 roles = new List<UserRole>();
-                foreach (string role in Execute<List<string>>(restRequest, out responsecode, null, true, nameof(GetUserRoles))) {
+                List<string> roleNames = Execute<List<string>>(restRequest, out responsecode, null, true, nameof(GetUserRoles));
+                // As in GetUserPermissions, an answer without a body is not cached.
+                if (roleNames == null)
+                    return roles;
+                foreach (string role in roleNames) {
                     // Role names that don't parse into UserRole are dropped.
                     if (Enum.TryParse(role, true, out UserRole parsedRole)) {
                         roles.Add(parsedRole);
@@ -523,7 +534,7 @@ namespace TerProAdmModule
             return Execute<Measurement>(restRequest, out responsecode, null, true, nameof(GetMeasurementById));
         }
 
-        public Post NewPost(Post post, string projectId, out int responsecode) {
+        public Post NewPost(Post post, string projectId, string contractId, out int responsecode) {
             var restRequest = new RestRequest()
             {
                 Method = Method.POST,
@@ -531,6 +542,7 @@ namespace TerProAdmModule
             };
             AddUrlSegment(restRequest, "tenantId", TenantUniqueId, nameof(NewPost));
             AddUrlSegment(restRequest, "projectId", projectId, nameof(NewPost));
+            AddUrlSegment(restRequest, "contractId", contractId, nameof(NewPost));
             restRequest.AddJsonBody(post);
             return Execute<Post>(restRequest, out responsecode, null, true, nameof(NewPost));
         }
@@ -593,7 +605,7 @@ namespace TerProAdmModule
             AddUrlSegment(restRequest, "measurementItemClientProvidedId", fileIdInternal, nameof(AnyMeasurementsExistsForFileId));
             AddUrlSegment(restRequest, "measurementItemConnectedFileId", fileId, nameof(AnyMeasurementsExistsForFileId));
             AnyMeasurementsExist ret = Execute<AnyMeasurementsExist>(restRequest, out responsecode, null, true, nameof(AnyMeasurementsExistsForFileId));
-            return ret.Exists;
+            return ret != null && ret.Exists;
         }
 
         public void DeleteAllMeasurementsForFileId(string projectId, string fileId, string fileIdInternal, out int responsecode)
@@ -694,6 +706,7 @@ namespace TerProAdmModule
                 return null;
             }
             string contentType = key.GetValue("Content Type") as string;
+            key.Dispose();
             if (!String.IsNullOrWhiteSpace(contentType))
             {
                 return contentType;
@@ -742,12 +755,17 @@ namespace TerProAdmModule
 
             RolesAddedModel response = Execute<RolesAddedModel>(restRequest, out responsecode, null, true, nameof(AddUserRole));
 
+            // The caches hold the signed-in user's own roles and permissions: a role added for
+            // another user leaves them alone.
+            if (userUniqueId != GetUserDetails(out _)?.userUniqueId)
+                return;
+
             // The service's returned permissions are merged only into a project list that is
             // already cached. Uncached projects are left alone and fetched fresh later. Duplicates
             // and unparsable names are skipped.
             lock (m_cachedUserPermissions)
             {
-                if (m_cachedUserPermissions.TryGetValue(projectId, out List<UserPermission> permissions))
+                if (response != null && m_cachedUserPermissions.TryGetValue(projectId, out List<UserPermission> permissions))
                 {
                     foreach (string rawPermission in response.newPermissions)
                     {

@@ -58,6 +58,21 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
+        public void ARoleAddedForAnotherUserLeavesTheCachedRolesAlone()
+        {
+            ProjectsApi api = TestService.Api();
+            var roles = api.GetUserRoles("p2", _worker.SignalR, out int code);
+            var permissions = api.GetUserPermissions("p2", _worker.SignalR, out code);
+
+            api.AddUserRole("p2", "u2", UserRole.ProjectAdministrator, out code);
+
+            Assert.Equal(200, code);
+            Assert.Same(roles, api.GetUserRoles("p2", _worker.SignalR, out code));
+            Assert.DoesNotContain(UserRole.ProjectAdministrator, roles);
+            Assert.DoesNotContain(UserPermission.UpdateProjects, permissions);
+        }
+
+        [Fact]
         public void RolesAreNotCachedWithoutAHubConnection()
         {
             Settings.Default.enableSignalR = false;

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using TerProAdmModule.ApiModels;
 using Xunit;
 
 namespace TerProAdmModule.Tests
@@ -30,11 +32,11 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
-        public void AnAddendumOfABudgetWithoutPrefixIsNumberedWithoutIt()
+        public void AnAddendumWithoutABasePrefixOrRelatedContractIsNumberedWithoutThem()
         {
             var posts = ProAdmIntegration.GetAllPosts("p2", true, out _);
 
-            Assert.Equal(new[] { "3", "A1_7" }, posts.Select(p => p.PostNumber));
+            Assert.Equal(new[] { "3", "A1_7", "L2_5" }, posts.Select(p => p.PostNumber));
         }
 
         [Fact]
@@ -58,6 +60,17 @@ namespace TerProAdmModule.Tests
         }
 
         [Fact]
+        public void ANewPostIsWrittenToItsContract()
+        {
+            var post = new Post { PostNumber = "2", Title = "Written post", PostNumberParts = new List<PostNumberPart>() };
+
+            Post created = TestService.Api().NewPost(post, "p1", "c3", out int code);
+
+            Assert.Equal(200, code);
+            Assert.Equal(created.Id, ProAdmIntegration.GetPosts("p1", "c3", out _).Single(p => p.Title == "Written post").Id);
+        }
+
+        [Fact]
         public void SavedPostsLoadBackWithTheirVisibility()
         {
             var posts = ProAdmIntegration.GetAllPosts("p2", true, out int code);
@@ -68,7 +81,7 @@ namespace TerProAdmModule.Tests
             ProAdmIntegration.LoadPosts("p2", out code);
 
             Assert.True(File.Exists(ProAdmIntegration.GetPostDataFileName("p2")));
-            Assert.Equal(new[] { "3" }, ProAdmIntegration.GetVisiblePosts("p2", out code).Select(p => p.PostNumber));
+            Assert.Equal(new[] { "3", "L2_5" }, ProAdmIntegration.GetVisiblePosts("p2", out code).Select(p => p.PostNumber));
             ProAdmIntegration.GetAllPosts("p2", false, out code)[1].Visible = true;
             ProAdmIntegration.SaveProject("p2", out code);
         }

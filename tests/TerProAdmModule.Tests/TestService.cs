@@ -76,6 +76,16 @@ namespace TerProAdmModule.Tests
         }
 
         /// <summary>
+        /// A service client of its own, signed in as the test user to tenant t1.
+        /// </summary>
+        public static ProjectsApi Api()
+        {
+            var api = new ProjectsApi(Url) { TenantUniqueId = Tenant };
+            api.SetUnitTestLoginInfo(OpenIdConnect.AuthHelper.SignInService.SignIn(User, "prov-1").AccessToken, "prov-1", User);
+            return api;
+        }
+
+        /// <summary>
         /// A write by another client of the service (such as its web pages), as the test user.
         /// </summary>
         public static void Post(string path, string json, string method = "POST")
