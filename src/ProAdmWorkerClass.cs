@@ -1423,11 +1423,9 @@ namespace TerProAdmModule
         
         public void AddUserRole(string projectID, UserRole userRole, out Int32 responsecode)
         {
-            // Without UserDetails, for example while the breaker is tripped, no role is added and
-            // responsecode tells why. Else responsecode from the first call is overwritten.
+            // A null UserDetails, for example while the breaker is tripped, throws on the next
+            // line. responsecode from the first call is overwritten.
             UserDetails userDetails = GetUserDetails(out responsecode);
-            if (userDetails == null)
-                return;
             _api.AddUserRole(projectID, userDetails.userUniqueId, userRole, out responsecode);
         }
 
