@@ -35,8 +35,7 @@ namespace TerProAdmModule
         /// </summary>
         public void LoadFromFile(string projectId)
         {
-            var obj = ReadProAdmDataFromFile(projectId);
-            _data[projectId] = obj;
+            _data[projectId] = ReadProAdmDataFromFile(projectId);
         }
 
         public void SaveToFile(string projectId)
@@ -47,9 +46,7 @@ namespace TerProAdmModule
             {
                 LoadFromFile(projectId);
             }
-            // The cast to object keeps serialization from being bound to the declared ProAdmData
-            // type.
-            var json = JsonConvert.SerializeObject((object)_data[projectId], Newtonsoft.Json.Formatting.Indented);
+            var json = JsonConvert.SerializeObject(_data[projectId], Newtonsoft.Json.Formatting.Indented);
             // The file name has no directory, so the file lands in the process's current working
             // directory, which must be the same for reads and writes to find each other.
             File.WriteAllText(GetFileName(projectId), json);
@@ -80,9 +77,9 @@ namespace TerProAdmModule
                 var json = File.ReadAllText(file);
                 // Post nodes are rebuilt after deserialization because they are not restored from
                 // the JSON itself; callers rely on them being ready once GetData returns.
-                var _data = JsonConvert.DeserializeObject<ProAdmData>(json);
-                _data.UpdateContractPostNodes();
-                return _data;
+                var data = JsonConvert.DeserializeObject<ProAdmData>(json);
+                data.UpdateContractPostNodes();
+                return data;
             }
             else
                 return new ProAdmData(new ApiModels.Project() { Id = projectId }); //create from zero
@@ -241,7 +238,7 @@ namespace TerProAdmModule
         /// </summary>
         public static void ShowMeasurementProposals(string projectId, string contractId, string postId, bool approved, out int responsecode)
         {
-            _worker.ShowMeasurements(projectId, contractId, postId, Convert.ToBoolean(approved));
+            _worker.ShowMeasurements(projectId, contractId, postId, approved);
             responsecode = 200; //assume success
         }
 
@@ -415,7 +412,7 @@ namespace TerProAdmModule
             tenantUniqueId = "";
             // Both outputs start as empty strings, so a caller sees "" when the worker does not
             // fill them.
-            _worker.GetBearerToken(Convert.ToBoolean(forceDialog), ref userName, ref tenantUniqueId);
+            _worker.GetBearerToken(forceDialog, ref userName, ref tenantUniqueId);
         }
 
         public static bool IsLoggedIn()
