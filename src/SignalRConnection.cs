@@ -58,7 +58,7 @@ namespace TerProAdmModule
 			/// Compares tenant and project ids ordinally. A null argument throws. This does not
 			/// override object.Equals or GetHashCode.
 			/// </summary>
-			public bool Equals(ProjectInfo tag) => (TenantUniqueId == tag.TenantUniqueId) && (ProjectId == tag.ProjectId);
+			public bool Equals(ProjectInfo project) => (TenantUniqueId == project.TenantUniqueId) && (ProjectId == project.ProjectId);
 		}
 		
 		#region Events
@@ -829,7 +829,7 @@ namespace TerProAdmModule
 			lock (m_ContractSubscriptions)
 			{
 				var project = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId};
-				if (!m_ContractSubscriptions.Any(tagIter => tagIter.Equals(project)))
+				if (!m_ContractSubscriptions.Any(projectIter => projectIter.Equals(project)))
 				{
 					m_ContractSubscriptions.Add(project);
 				}
@@ -841,7 +841,7 @@ namespace TerProAdmModule
 			lock (m_PostSubscriptions)
 			{
 				var project = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId};
-				if (!m_PostSubscriptions.Any(tagIter => tagIter.Equals(project)))
+				if (!m_PostSubscriptions.Any(projectIter => projectIter.Equals(project)))
 				{
 					m_PostSubscriptions.Add(project);
 				}
@@ -852,8 +852,8 @@ namespace TerProAdmModule
 		{
 			lock (m_ContractSubscriptions)
 			{
-				var tag = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId };
-				m_ContractSubscriptions.RemoveAll(tagIter => tagIter.Equals(tag));
+				var project = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId };
+				m_ContractSubscriptions.RemoveAll(projectIter => projectIter.Equals(project));
 			}
 		}
 		
@@ -861,8 +861,8 @@ namespace TerProAdmModule
 		{
 			lock (m_PostSubscriptions)
 			{
-				var tag = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId };
-				m_PostSubscriptions.RemoveAll(tagIter => tagIter.Equals(tag));
+				var project = new  ProjectInfo() { TenantUniqueId = tenantUniqueId, ProjectId = projectId };
+				m_PostSubscriptions.RemoveAll(projectIter => projectIter.Equals(project));
 			}
 		}
 		

@@ -251,14 +251,14 @@ namespace TerProAdmModule.Models
       //Vi kommer hit hvis alle komponentnodene har blitt sjekket og ingen er 'større' (matcher en større del av prosesskoden)
       //Lag komponentnodene samt evt deres forelderenode denne posten skal legges til i          
       //Legg dette inn i toppen av dette systemet, legg prosessen inn og åpne den
-      ContractPostNode node1 = CreateParentsForProcessNode(root, post, process);
+      ContractPostNode parent = CreateParentsForProcessNode(root, post, process);
 
       // Null when no chapter node was found or the process has a single character. The node is
       // then added at the current level.
-      if (node1 == null)
+      if (parent == null)
         return currentnodes;
 
-      return node1.Nodes;
+      return parent.Nodes;
     }
 
     /// <summary>

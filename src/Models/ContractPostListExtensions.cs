@@ -13,7 +13,7 @@ namespace TerProAdmModule.Models
     /// <summary>
     /// Hjelpemetode for GetContractPostNodes:
     /// Finner og returnerer en prosess uansett hvor mange nivåer den er nødt til å søke til
-    /// Lager en ny node med prosesstreet IFOKT denne through node structure og returnerer denne
+    /// Lager en ny node med prosesstreet under denne og returnerer denne
     /// </summary>
     private static ContractPostNode GetProcessContractPostNode(string process, ref List<ContractPostNode> nodes)
     {
@@ -57,7 +57,6 @@ namespace TerProAdmModule.Models
     /// <summary>
     /// Hjelpemetode for GetContractPostList
     /// Finner og returnerer en prosess uansett hvor mange nivåer den er nødt til å søke til
-    /// Lager en ny node med prosesstreet IFOKT denne through node structure og returnerer denne
     /// </summary>
     private static ContractPost GetProcessContractPost(string process, List<ContractPostNode> nodes)
     {

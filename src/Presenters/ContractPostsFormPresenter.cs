@@ -23,18 +23,18 @@ namespace TerProAdmModule.Presenters
 
         private readonly ProjectsApi _api;
         private readonly SignalRConnection _signalR;
-        private readonly HelpAction _ha;
+        private readonly HelpAction _helpAction;
         private readonly System.Timers.Timer _toastTimer;
 
         private UserPermission ProjectPermission = UserPermission.UpdateProjects;
 
-        public ContractPostsFormPresenter(IContractPostsForm view, ProjectsApi api, SignalRConnection signalR, HelpAction ha, string projectId,
+        public ContractPostsFormPresenter(IContractPostsForm view, ProjectsApi api, SignalRConnection signalR, HelpAction helpAction, string projectId,
             string contractId)
         {
             _view = view;
             _api = api;
             _signalR = signalR;
-            _ha = ha;
+            _helpAction = helpAction;
             // One-shot 3-second timer that clears a status message after it is shown.
             _toastTimer = new System.Timers.Timer() { Interval = 3000, AutoReset = false };
             _toastTimer.Elapsed += _toastTimer_Tick;
@@ -220,7 +220,7 @@ namespace TerProAdmModule.Presenters
 
         private void _view_HelpShown(object sender, EventArgs e)
         {
-            _ha?.Invoke(@"/dlg/contents/ContractPostsForm");
+            _helpAction?.Invoke(@"/dlg/contents/ContractPostsForm");
         }
 
         private void _view_ContractPostsSaved(object sender, EventArgs e)
@@ -274,8 +274,8 @@ namespace TerProAdmModule.Presenters
                         {
                             // A file that fails to read or parse is logged and skipped, so one bad
                             // file never stops the list.
-                            var mcp = (Models.ProAdmData)Newtonsoft.Json.JsonConvert.DeserializeObject(System.IO.File.ReadAllText(file), typeof(Models.ProAdmData));
-                            projects.Add(mcp.Project);
+                            var data = (Models.ProAdmData)Newtonsoft.Json.JsonConvert.DeserializeObject(System.IO.File.ReadAllText(file), typeof(Models.ProAdmData));
+                            projects.Add(data.Project);
                         }
                         catch (Exception ex)
                         {
