@@ -586,14 +586,14 @@ namespace TerProAdmModule
                 string url;
                 if (approved)
                 {
-                    url = (TerSettings.VmpBaseUrl + "#/projects/{projectid}/contracts/{contractid}/post/{postid}/post-history")
+                    url = (TerSettings.VmpBaseUrl + ProjectsApi.VmpTemplatePostShowHistory)
                         .Replace("{projectid}", projectId)
                         .Replace("{contractid}", contractId)
                         .Replace("{postid}", postId);
                 }
                 else
                 {
-                    url = (TerSettings.VmpBaseUrl + "#/projects/{projectid}/contracts/{contractid}/post-proposals/{postid}/proposals")
+                    url = (TerSettings.VmpBaseUrl + ProjectsApi.VmpTemplatePostProposals)
                         .Replace("{projectid}", projectId)
                         .Replace("{contractid}", contractId)
                         .Replace("{postid}", postId);

@@ -20,8 +20,7 @@ namespace TerProAdmModule.Controls
         if (SelectedIndex < 0)
           return null;
 
-        var key = Contracts.ElementAt(SelectedIndex).Key;
-        return key;
+        return Contracts.ElementAt(SelectedIndex).Key;
       }
     }
 

@@ -111,7 +111,7 @@ namespace TerProAdmModule.Utils
 
                 if (!String.IsNullOrEmpty(TerSettings.VmpBaseUrl))
                 {
-                    frm.InfoUrl = (TerSettings.VmpBaseUrl + @"#/projects/{projectid}/contracts/{contractid}/post/{postid}")
+                    frm.InfoUrl = (TerSettings.VmpBaseUrl + ProjectsApi.VmpTemplatePostInfo)
                         .Replace("{projectid}", projectId).Replace("{contractid}", cp.ContractId).Replace("{postid}", cp.Id);
                 }
                 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Diagnostics;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,6 +11,7 @@ using TerTelemetry;
 using TerLogger;
 using TerProAdmModule.Models;
 using TerProAdmModule.Utils;
+using TerProAdmModule.Controls;
 using Newtonsoft.Json.Linq;
 using TerProAdmModule.ApiModels;
 
@@ -271,13 +271,9 @@ namespace TerProAdmModule.Views
 
         private void okBtn_Click(object sender, EventArgs e)
         {
-            var sw = Stopwatch.StartNew();
-
             // Visibility is written into Posts before the saved event fires, so handlers see the
             // checked state. Setting DialogResult then closes the modal dialog.
             UpdateContractPostVisibilityFromTreeView();
-
-            sw.Stop();
 
             OnContractPostsSaved();
             DialogResult = DialogResult.OK;
@@ -465,10 +461,10 @@ namespace TerProAdmModule.Views
         {
             foreach (TreeNode node in nodes)
             {
-                int value = 1;
+                int value = TriStateCBTreeView.StateOn;
                 var contractPost = node.Tag as ContractPost;
                 if (contractPost != null)
-                    value = contractPost.Visible == true ? 1 : 0;
+                    value = contractPost.Visible == true ? TriStateCBTreeView.StateOn : TriStateCBTreeView.StateOff;
 
                 postsTreeBudget.SetState(node, value);
 
@@ -482,10 +478,10 @@ namespace TerProAdmModule.Views
         {
             foreach (TreeNode node in nodes)
             {
-                int value = 1;
+                int value = TriStateCBTreeView.StateOn;
                 var contractPost = node.Tag as ContractPost;
                 if (contractPost != null)
-                    value = contractPost.Visible == true ? 1 : 0;
+                    value = contractPost.Visible == true ? TriStateCBTreeView.StateOn : TriStateCBTreeView.StateOff;
 
                 postsTreeAdditions.SetState(node, value);
 
